@@ -93,14 +93,11 @@ namespace Sitecore.Tools.HashStoredIPs
                         }
                         else if (this.registeredValidKeys.ContainsKey(str4) && (!this.registeredValidKeys[str4] && (str2 == null)))
                         {
-                            // Add throws on a repeated flag, which Parse does not catch.
-                            this.arguments.Add(str4, null);
+                            this.AddKeyValuePair(str4, null);
                         }
                         else
                         {
-                            // Add throws if "Invalid" is already present from an earlier bare
-                            // argument.
-                            this.arguments.Add("Invalid", "true");
+                            this.AddKeyValuePair("Invalid", "true");
                             break;
                         }
                     }
