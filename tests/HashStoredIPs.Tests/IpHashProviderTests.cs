@@ -16,9 +16,9 @@ namespace Sitecore.Tools.HashStoredIPs.Tests
 
         private readonly IpHashProvider provider = new IpHashProvider(Salt);
 
-        private static byte[] SaltedMd5(byte[] ip)
+        internal static byte[] SaltedMd5(byte[] ip, string salt = Salt)
         {
-            return MD5.HashData(ip.Concat(Encoding.UTF8.GetBytes(Salt)).ToArray());
+            return MD5.HashData(ip.Concat(Encoding.UTF8.GetBytes(salt)).ToArray());
         }
 
         [Fact]
