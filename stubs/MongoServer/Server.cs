@@ -167,7 +167,7 @@ namespace MongoServer
                 {
                     return this.Run(command.GetElement(0).Name, command, command["$db"].AsString).ToBson();
                 }
-                catch (Exception exception) when (exception is NotSupportedException || exception is InvalidCastException || exception is KeyNotFoundException)
+                catch (Exception exception)
                 {
                     return new BsonDocument { { "ok", 0.0 }, { "errmsg", exception.Message } }.ToBson();
                 }
