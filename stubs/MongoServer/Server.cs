@@ -233,8 +233,13 @@ namespace MongoServer
 
         private IEnumerable<BsonDocument> Select(BsonDocument command, string database, string filterName)
         {
-            var filter = command.GetValue(filterName, new BsonDocument()).AsBsonDocument;
-            return this.Collection(database, command.GetElement(0).Value.AsString).Where(document => Matches(document, filter)).ToList();
+            return Matching(this.Collection(database, command.GetElement(0).Value.AsString), command.GetValue(filterName, new BsonDocument()), true);
+        }
+
+        private static List<BsonDocument> Matching(List<BsonDocument> documents, BsonValue filter, bool all)
+        {
+            var targets = documents.Where(document => Matches(document, filter.AsBsonDocument));
+            return (all ? targets : targets.Take(1)).ToList();
         }
 
         // The whole result goes out in the first batch, so no cursor stays open.
@@ -246,11 +251,10 @@ namespace MongoServer
         private BsonDocument Update(BsonDocument command, string database)
         {
             long matched = 0, modified = 0;
+            var documents = this.Collection(database, command["update"].AsString);
             foreach (BsonDocument statement in command["updates"].AsBsonArray)
             {
-                var filter = statement["q"].AsBsonDocument;
-                var targets = this.Collection(database, command["update"].AsString).Where(document => Matches(document, filter));
-                foreach (var document in statement.GetValue("multi", false).ToBoolean() ? targets.ToList() : targets.Take(1).ToList())
+                foreach (var document in Matching(documents, statement["q"], statement.GetValue("multi", false).ToBoolean()))
                 {
                     var changed = false;
                     foreach (var change in statement["u"].AsBsonDocument)
@@ -280,9 +284,7 @@ namespace MongoServer
             var documents = this.Collection(database, command["delete"].AsString);
             foreach (BsonDocument statement in command["deletes"].AsBsonArray)
             {
-                var filter = statement["q"].AsBsonDocument;
-                var targets = documents.Where(document => Matches(document, filter));
-                foreach (var document in statement["limit"].ToInt32() == 1 ? targets.Take(1).ToList() : targets.ToList())
+                foreach (var document in Matching(documents, statement["q"], statement["limit"].ToInt32() != 1))
                 {
                     documents.Remove(document);
                     deleted++;

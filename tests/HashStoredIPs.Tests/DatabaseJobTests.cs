@@ -21,13 +21,18 @@ namespace Sitecore.Tools.HashStoredIPs.Tests
 
         private readonly string connectionString = "mongodb://127.0.0.1:" + Server.Port + "/db" + Guid.NewGuid().ToString("N");
 
-        private IMongoDatabase Database => new MongoClient(this.connectionString).GetDatabase(MongoUrl.Create(this.connectionString).DatabaseName);
+        private readonly IMongoDatabase database;
 
-        private IMongoCollection<BsonDocument> Interactions => this.Database.GetCollection<BsonDocument>(Queries.InteractionCollectionName);
+        public DatabaseJobTests()
+        {
+            this.database = new MongoClient(this.connectionString).GetDatabase(MongoUrl.Create(this.connectionString).DatabaseName);
+        }
 
-        private IMongoCollection<BsonDocument> GeoIps => this.Database.GetCollection<BsonDocument>(Queries.GeoIpsCollectionName);
+        private IMongoCollection<BsonDocument> Interactions => this.database.GetCollection<BsonDocument>(Queries.InteractionCollectionName);
 
-        private IMongoCollection<BsonDocument> ClassificationsMap => this.Database.GetCollection<BsonDocument>(Queries.ClassificationsMapCollectionName);
+        private IMongoCollection<BsonDocument> GeoIps => this.database.GetCollection<BsonDocument>(Queries.GeoIpsCollectionName);
+
+        private IMongoCollection<BsonDocument> ClassificationsMap => this.database.GetCollection<BsonDocument>(Queries.ClassificationsMapCollectionName);
 
         private static byte[] Ip(string address) => IPAddress.Parse(address).GetAddressBytes();
 
