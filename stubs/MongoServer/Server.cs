@@ -319,11 +319,6 @@ namespace MongoServer
 
         private static bool AreEqual(BsonValue value, BsonValue expected)
         {
-            if (value is BsonBinaryData binary && expected is BsonBinaryData other)
-            {
-                return binary.SubType == other.SubType && binary.Bytes.SequenceEqual(other.Bytes);
-            }
-
             return value == null ? expected.IsBsonNull : value.Equals(expected);
         }
 
