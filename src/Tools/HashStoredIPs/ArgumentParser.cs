@@ -57,43 +57,43 @@ namespace Sitecore.Tools.HashStoredIPs
                     this.arguments.Add("Invalid", "true");
                     return this.arguments;
                 }
-                foreach (string str in argumentList)
+                foreach (string argument in argumentList)
                 {
                     // Only a bare "?" matches here; "/?" falls through and is invalid because "?"
                     // is never registered as a key.
-                    if (str.Equals('?'.ToString()))
+                    if (argument.Equals('?'.ToString()))
                     {
                         this.AddKeyValuePair('?'.ToString(), "true");
                         break;
                     }
-                    char? nullable = this.ResolveArgumentStarterCharIfAny(str);
-                    char? nullable2 = this.KeyValueSeperatorCharIfAny(str);
-                    if (nullable.HasValue)
+                    char? argumentStarter = this.ResolveArgumentStarterCharIfAny(argument);
+                    char? keyValueSeparator = this.KeyValueSeperatorCharIfAny(argument);
+                    if (argumentStarter.HasValue)
                     {
-                        string str2;
+                        string value;
                         // Drops the one starter character, so "/db=x" becomes "db=x".
-                        string str4 = str.Substring(1, str.Length - 1);
-                        if (nullable2.HasValue)
+                        string key = argument.Substring(1, argument.Length - 1);
+                        if (keyValueSeparator.HasValue)
                         {
                             // Splits at the first separator only, so a value may itself contain
                             // '=' or ':'. For example "cs=a=b" gives key "cs" and value "a=b".
-                            string[] strArray = str4.Split(new char[] { nullable2.Value }, 2);
-                            str4 = strArray[0];
-                            str2 = strArray[1];
+                            string[] keyAndValue = key.Split(new char[] { keyValueSeparator.Value }, 2);
+                            key = keyAndValue[0];
+                            value = keyAndValue[1];
                         }
                         else
                         {
-                            str2 = null;
+                            value = null;
                         }
                         // A key registered as expecting a value must carry one, and a flag key
                         // must not. Either mismatch, or an unknown key, marks the input invalid.
-                        if (this.registeredValidKeys.ContainsKey(str4) && (this.registeredValidKeys[str4] && (str2 != null)))
+                        if (this.registeredValidKeys.ContainsKey(key) && (this.registeredValidKeys[key] && (value != null)))
                         {
-                            this.AddKeyValuePair(str4, str2);
+                            this.AddKeyValuePair(key, value);
                         }
-                        else if (this.registeredValidKeys.ContainsKey(str4) && (!this.registeredValidKeys[str4] && (str2 == null)))
+                        else if (this.registeredValidKeys.ContainsKey(key) && (!this.registeredValidKeys[key] && (value == null)))
                         {
-                            this.AddKeyValuePair(str4, null);
+                            this.AddKeyValuePair(key, null);
                         }
                         else
                         {

@@ -22,10 +22,10 @@ namespace Sitecore.Tools.HashStoredIPs
         {
             get
             {
-                string str;
+                string connectionString;
                 // Returns null when the switch was not given.
-                this.arguments.TryGetValue(Messages.ArgumentKeyConnectionString, out str);
-                return str;
+                this.arguments.TryGetValue(Messages.ArgumentKeyConnectionString, out connectionString);
+                return connectionString;
             }
         }
 
@@ -58,9 +58,9 @@ namespace Sitecore.Tools.HashStoredIPs
         {
             get
             {
-                string str;
-                this.arguments.TryGetValue(Messages.ArgumentKeySalt, out str);
-                return str;
+                string salt;
+                this.arguments.TryGetValue(Messages.ArgumentKeySalt, out salt);
+                return salt;
             }
         }
 
