@@ -61,9 +61,9 @@ namespace Sitecore.Tools.HashStoredIPs
                 {
                     // Only a bare "?" matches here; "/?" falls through and is invalid because "?"
                     // is never registered as a key.
-                    if (argument.Equals('?'.ToString()))
+                    if (argument.Equals(HelpParam.ToString()))
                     {
-                        this.AddKeyValuePair('?'.ToString(), "true");
+                        this.AddKeyValuePair(HelpParam.ToString(), "true");
                         break;
                     }
                     char? argumentStarter = this.ResolveArgumentStarterCharIfAny(argument);
@@ -125,7 +125,7 @@ namespace Sitecore.Tools.HashStoredIPs
         {
             if (!string.IsNullOrEmpty(argument) && argumentStarters.IndexOf(argument[0]) >= 0)
             {
-                return new char?(argument[0]);
+                return argument[0];
             }
             return null;
         }
@@ -143,7 +143,7 @@ namespace Sitecore.Tools.HashStoredIPs
             int index = argument.IndexOfAny(validOperatorChars.ToCharArray());
             if (index > 0)
             {
-                return new char?(argument[index]);
+                return argument[index];
             }
             return null;
         }

@@ -38,7 +38,7 @@ namespace Sitecore.Tools.HashStoredIPs
                 {
                     return true;
                 }
-                if (this.arguments.ContainsKey('?'.ToString()))
+                if (this.arguments.ContainsKey(HelpParam.ToString()))
                 {
                     return true;
                 }
