@@ -12,7 +12,7 @@ namespace Sitecore.Tools.HashStoredIPs.DataAccess
     {
         private const string SeperatorLine = "___________________________________________________";
         private const string StatusHeadline = "Database Status:";
-        private const string EnttityHeadlineFmt = "  {0}:";
+        private const string EntityHeadlineFmt = "  {0}:";
         private const string HashedIpAddressesFmt = "    Hashed IP addresses: {0,20}";
         private const string ProcessTimeFmt = "  Processing time: {0,26}";
         private const string TotalItemsFmt = "    Total Items: {0,28}";
@@ -32,12 +32,11 @@ namespace Sitecore.Tools.HashStoredIPs.DataAccess
         {
             get
             {
-                EntityStatus item;
                 // Matches names case-sensitively, so "Visits" and "visits" become separate
                 // entries.
-                item = ((from entityStatus in this.entityStatusList
-                         where entityStatus.Name.Equals(name)
-                         select entityStatus)).FirstOrDefault();
+                EntityStatus item = (from entityStatus in this.entityStatusList
+                                     where entityStatus.Name.Equals(name)
+                                     select entityStatus).FirstOrDefault();
                 if (item == null)
                 {
                     item = new EntityStatus(name);
@@ -56,18 +55,18 @@ namespace Sitecore.Tools.HashStoredIPs.DataAccess
         public override string ToString()
         {
             StringBuilder builder = new StringBuilder();
-            builder.AppendLine().AppendLine("Database Status:").AppendLine();
+            builder.AppendLine().AppendLine(StatusHeadline).AppendLine();
             foreach (EntityStatus status in this.entityStatusList)
             {
-                builder.AppendLine(string.Format("  {0}:", status.Name));
+                builder.AppendLine(string.Format(EntityHeadlineFmt, status.Name));
                 // The field widths align the count columns; each label plus its width comes to 43
                 // characters.
-                builder.AppendLine(string.Format("    Hashed IP addresses: {0,20}", status.Hashed));
-                builder.AppendLine(string.Format("    Unhashed IP addresses: {0,18}   <--", status.NotHashed));
-                builder.AppendLine(string.Format("    Total Items: {0,28}", status.TotalCount));
+                builder.AppendLine(string.Format(HashedIpAddressesFmt, status.Hashed));
+                builder.AppendLine(string.Format(UnHashedIpAddressesFmt, status.NotHashed));
+                builder.AppendLine(string.Format(TotalItemsFmt, status.TotalCount));
                 builder.AppendLine();
             }
-            builder.AppendLine(string.Format("  Processing time: {0,26}", this.ProcessingTime));
+            builder.AppendLine(string.Format(ProcessTimeFmt, this.ProcessingTime));
             builder.AppendLine(SeperatorLine);
             return builder.ToString();
         }
