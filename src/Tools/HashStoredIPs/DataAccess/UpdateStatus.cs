@@ -13,7 +13,7 @@ namespace Sitecore.Tools.HashStoredIPs.DataAccess
 
     private const string DocumentsAffectedFmt = @"  Rows/documents affected: {0,18}";
     private const string ProcessingTimeFmt = @"  Processing time: {0,26}";
-    private const string UniqueueIpAddressesUpdatedFmt = @"  Unique IP addresses hashed: {0,15}";
+    private const string UniqueIpAddressesUpdatedFmt = @"  Unique IP addresses hashed: {0,15}";
 
     /// <summary>
     /// Gets or sets the total number of entities that was updated.
@@ -49,7 +49,7 @@ namespace Sitecore.Tools.HashStoredIPs.DataAccess
 
       if (UniqueIpAddressesUpdated.HasValue)
       {
-        output.AppendLine(string.Format(UniqueueIpAddressesUpdatedFmt, UniqueIpAddressesUpdated));
+        output.AppendLine(string.Format(UniqueIpAddressesUpdatedFmt, UniqueIpAddressesUpdated));
       }
 
       output.AppendLine(string.Format(ProcessingTimeFmt, ProcessingTime));

@@ -402,9 +402,9 @@ namespace Sitecore.Tools.HashStoredIPs.DataAccess.MongoDB
               bool changed = false;
 
               // for each geo ip address, check if needs hashing and hash them
-              for (int count2 = 0; count2 < geoIp.Value.AsBsonArray.Count; count2++)
+              for (int index = 0; index < geoIp.Value.AsBsonArray.Count; index++)
               {
-                byte[] oldIpData = geoIp.Value.AsBsonArray[count2].AsBsonBinaryData.Bytes;
+                byte[] oldIpData = geoIp.Value.AsBsonArray[index].AsBsonBinaryData.Bytes;
 
                 // Entries already 16 bytes long are taken to be hashed and are left alone. Every
                 // shorter or longer entry is replaced with a salted Guid.
@@ -412,7 +412,7 @@ namespace Sitecore.Tools.HashStoredIPs.DataAccess.MongoDB
                 {
                   MessageOutput.WriteLine("Ip: {0}.", BitConverter.ToString(oldIpData));
 
-                  geoIp.Value.AsBsonArray[count2] = BsonValue.Create(ipHashProvider.ComputeGuid(oldIpData));
+                  geoIp.Value.AsBsonArray[index] = BsonValue.Create(ipHashProvider.ComputeGuid(oldIpData));
 
                   changed = true;
                 }
