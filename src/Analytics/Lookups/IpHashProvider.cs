@@ -46,9 +46,7 @@ namespace Sitecore.Analytics.Lookups
         Array.Copy(ip, hashSource, ip.Length);
         Array.Copy(saltBytes, 0, hashSource, ip.Length, saltBytes.Length);
 
-        var hash2 = hash.ComputeHash(hashSource);
-
-        return hash2;
+        return hash.ComputeHash(hashSource);
       }
     }
 
@@ -63,9 +61,7 @@ namespace Sitecore.Analytics.Lookups
     /// </returns>
     public override byte[] EnsureHashedIpAddress(byte[] ip)
     {
-      var tempIp = this.IsIpAddressHashed(ip) ? ip : this.ComputeHash(ip);
-
-      return tempIp;
+      return this.IsIpAddressHashed(ip) ? ip : this.ComputeHash(ip);
     }
 
     /// <summary>
@@ -84,8 +80,7 @@ namespace Sitecore.Analytics.Lookups
       // fixed Guid.
       if (ip == null)
       {
-        var temp = new byte[4];
-        ip = temp;
+        ip = new byte[4];
       }
 
       if (ip.Length != 16)
@@ -100,10 +95,8 @@ namespace Sitecore.Analytics.Lookups
         ip = temp;
       }
 
-      var hashe = this.ComputeHash(ip);
-
       // MD5 yields 16 bytes, exactly the length the Guid constructor requires.
-      return new Guid(hashe);
+      return new Guid(this.ComputeHash(ip));
     }
 
     /// <summary>
